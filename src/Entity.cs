@@ -50,7 +50,7 @@ namespace System.Data.Entity
                     // Skips any nested message already listed, so a chain repeating the same text
                     // yields one entry, but the counter still advances: outer "A", inner "A",
                     // innermost "B" gives "1 - A", "3 - B".
-                    if (!list.Where<string>((Func<string, bool>)(p => p.Substring(p.IndexOf(" - ") + 3) == ex.Message)).Any<string>())
+                    if (!list.Where(p => p.Substring(p.IndexOf(" - ") + 3) == ex.Message).Any())
                         list.Add(index + " - " + ex.Message);
                 }
                 return list;
@@ -66,7 +66,7 @@ namespace System.Data.Entity
                 string result = string.Empty;
                 // Each line is prefixed with a newline, so a non-empty result always starts with
                 // "\n".
-                this.ErrorDetailList.ForEach((Action<string>)(f => result += "\n" + f));
+                this.ErrorDetailList.ForEach(f => result += "\n" + f);
                 return result;
             }
         }
