@@ -133,24 +133,21 @@ namespace System.Data.Entity
         /// </summary>
         public static bool EntryAdd(this DbContext db, object entry, Action<EntityExtensionException> errorAction = null)
         {
-            var bresult = ChangeState(db, entry, EntityState.Added, errorAction);
-            if (!bresult)
+            if (!ChangeState(db, entry, EntityState.Added, errorAction))
                 return false;
             else
                 return Save(db, errorAction);
         }
         public static bool EntryDelete(this DbContext db, object entry, Action<EntityExtensionException> errorAction = null)
         {
-            var bresult = ChangeState(db, entry, EntityState.Deleted, errorAction);
-            if (!bresult)
+            if (!ChangeState(db, entry, EntityState.Deleted, errorAction))
                 return false;
             else
                 return Save(db, errorAction);
         }
         public static bool EntryUpdate(this DbContext db, object entry, Action<EntityExtensionException> errorAction = null)
         {
-            var bresult = ChangeState(db, entry, EntityState.Modified, errorAction);
-            if (!bresult)
+            if (!ChangeState(db, entry, EntityState.Modified, errorAction))
                 return false;
             else
                 return Save(db, errorAction);
@@ -164,8 +161,7 @@ namespace System.Data.Entity
         {
             foreach (var item in entryArray)
             {
-                var bresult = ChangeState(db, item, EntityState.Added, errorAction);
-                if (!bresult)
+                if (!ChangeState(db, item, EntityState.Added, errorAction))
                     return false;
             }
             return Save(db, errorAction);
@@ -179,8 +175,7 @@ namespace System.Data.Entity
         {
             foreach (var item in entryArray)
             {
-                var bresult = ChangeState(db, item, EntityState.Deleted, errorAction);
-                if (!bresult)
+                if (!ChangeState(db, item, EntityState.Deleted, errorAction))
                     return false;
             }
             return Save(db, errorAction);
@@ -194,8 +189,7 @@ namespace System.Data.Entity
         {
             foreach (var item in entryArray)
             {
-                var bresult = ChangeState(db, item, EntityState.Modified, errorAction);
-                if (!bresult)
+                if (!ChangeState(db, item, EntityState.Modified, errorAction))
                     return false;
             }
             return Save(db, errorAction);
